@@ -1,0 +1,5 @@
+// Stand-in game: creates started.txt.
+class Game
+{
+    static void Main() { System.IO.File.Create("started.txt"); }
+}
