@@ -55,7 +55,7 @@ namespace DorroNor
             var links = new FlowLayoutPanel { Dock = DockStyle.Top };
             string[] urls = { Config.websiteUrl, Config.registerUrl, Config.donateUrl, Config.discordUrl, Config.telegramUrl, Config.supportUrl };
             string[] ru = "Сайт Регистрация Донат Дискорд Телеграм Поддержка".Split(), en = "Site Register Donate Discord Telegram Support".Split();
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < urls.Length; i++)
                 if (urls[i]?.Length > 0)
                     NavEntries.Add(new NavEntry { Button = new NavLinkButton(urls[i]) { Text = ru[i], Parent = links }, Ru = ru[i], En = en[i] });
             LanguageButton.Click += (s, e) => { foreach (var n in NavEntries) n.Button.Text = n.Button.Text == n.Ru ? n.En : n.Ru; };
